@@ -1,0 +1,8 @@
+using System;
+
+namespace Tallatra
+{
+    public class ServerCommandAttribute : Attribute
+    {
+    }
+}

@@ -1,0 +1,141 @@
+using System.IO;
+using System.Linq;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace Tallatra
+{
+	/// <summary>
+	/// Keeps names and contents in two parallel lists; getFile pairs them by index and throws on a
+	/// duplicate name.
+	/// </summary>
+	internal class FileLists{
+		private List<string> fileName;
+		private List<byte[]> fileContents;
+
+		public FileLists(){
+			fileName=new List<string>();
+			fileContents=new List<byte[]>();
+		}
+
+		public void addFile(string file,byte[] contents){
+			fileName.Add(file);
+			fileContents.Add(contents);
+		}
+
+		public Dictionary <string,byte[]> getFile(){
+			Dictionary <string,byte[]> files=new Dictionary<string, byte[]>();
+			for(int i=0;i<fileName.Count;i++){
+				files.Add(fileName[i],fileContents[i]);
+			}
+			return files;
+		}
+	}
+	
+	public class ManageClient{
+		/// <summary>
+		/// Command codes sent with each GameDev message; they must agree with the server.
+		/// </summary>
+		private const short RegisterGameCommand=27;
+		private const short AuthorizeGameCommand=28;
+		private const short SetGameFileCommand=29;
+		private const short RebootGameCommand=34;
+
+		static public void OnNetDisconnected(string errorText)
+		{
+			Debug.LogError(errorText);
+		}
+		
+		private List<string>files;
+		
+		/// <summary>
+		/// Connection settings go into CommandQueue, which is static, so the last ManageClient
+		/// created sets them for all.
+		/// </summary>
+		public ManageClient(string ip,int port){
+			CommandQueue.SetConnectionPoint(ip, port, 0);
+			CommandQueue.disconnectedCallback = OnNetDisconnected;
+			files=new List<string>();
+		}
+		
+		public void Register(string gamename,string password){
+			GameDev gd=new GameDev();
+			gd.gamename=gamename;
+			gd.password=password;
+			CommandQueue.Send(gd,RegisterGameCommand);
+		}
+
+		public void Authorize(string gamename,string password){
+			GameDev gd=new GameDev();
+			gd.gamename=gamename;
+			gd.password=password;
+			CommandQueue.Send(gd,AuthorizeGameCommand);
+		}
+
+		public void sendData(string gamename,string password)
+		{
+			// Doubled backslashes in a verbatim-free string yield two separators in the path.
+			string[] Files =System.IO.Directory.GetFiles("Assets\\\\GameCore\\\\", "*.cs");
+			foreach (string file in Files)
+	        {
+					GameDev gd=new GameDev();
+					gd.gamename=gamename;
+					gd.fileName=Path.GetFileName(file);
+					gd.file=File.ReadAllBytes(file);
+					Debug.Log("Writing file "+file);
+					CommandQueue.Send(gd,SetGameFileCommand);
+			        
+	        }
+			Files =System.IO.Directory.GetFiles("Yemulator\\\\Yemulator\\\\GameCore\\\\", "*.cs");
+			foreach (string file in Files)
+	        {
+					GameDev gd=new GameDev();
+					gd.gamename=gamename;
+					gd.fileName=Path.GetFileName(file);
+					gd.file=File.ReadAllBytes(file);
+					Debug.Log("Writing file "+file);
+					CommandQueue.Send(gd,SetGameFileCommand);
+			        
+	        }
+	        
+	        // After every file is sent, a reboot command carrying the credentials closes the
+	        // upload.
+	        GameDev lastDummy=new GameDev();
+	        lastDummy.gamename=gamename;
+	        lastDummy.password=password;
+			CommandQueue.Send(lastDummy,RebootGameCommand);
+		}
+
+
+		/// <summary>
+		/// Sends only the head of the queue per call; an empty queue sends the reboot command
+		/// instead. Each further file needs a further call.
+		/// </summary>
+		public void SendOneByOne(int gameId, string gameName){
+				if(files.Count>0){
+					GameDev gd=new GameDev();
+					gd.gameId=gameId;
+					gd.fileName=Path.GetFileName(files[0]);
+					gd.file=File.ReadAllBytes(files[0]);
+					Debug.Log("Writing file "+files[0]);
+					CommandQueue.Send(gd,SetGameFileCommand);
+					files.RemoveAt(0);
+				}else{
+					GameDev gd=new GameDev();
+					gd.gameId=gameId;
+					gd.gamename=gameName;
+					Debug.Log("Finishing file upload");
+					CommandQueue.Send(gd,RebootGameCommand);
+				}
+		}
+		
+		public void PopulateFileList(int gameId, string gameName){
+			files = System.IO.Directory.GetFiles("Assets\\\\GameCore\\\\", gameName+"*.cs").ToList();
+			// The server-side core file is added by its expected name without checking that it
+			// exists; ReadAllBytes throws if it is missing.
+			files.Add("Yemulator\\Yemulator\\GameCore\\"+gameName+"GameCore.cs");
+			SendOneByOne(gameId, gameName);
+		}
+	
+	}
+}
