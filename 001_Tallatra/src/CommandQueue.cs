@@ -67,6 +67,8 @@ namespace Tallatra
 
         public static void Start()
         {
+            instance = new CommandQueue();
+            instance.StartInstance();
         }
 
         private static CommandQueue Instance

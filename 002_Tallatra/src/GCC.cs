@@ -55,8 +55,8 @@ namespace Tallatra
 			try
 			{                              
 				List<string> dirs=new List<string>();
-				dirs.Add(sDir+"\\Scripts\\");
-				dirs.Add(sDir+"\\Resources\\");
+				dirs.Add(sDir+"/Scripts/");
+				dirs.Add(sDir+"/Resources/");
 
 				foreach (string d in dirs)
 				{
@@ -193,9 +193,8 @@ namespace Tallatra
 						        // Paths inside the bundle carry the placeholder pattern, which
 						        // becomes the game name here.
 						        filepath=ReplaceEx(filepath,pattern,gameName);
-						        // An existing file is skipped without reading its data bytes, so
-						        // the reader stays at the data and the next length read will not
-						        // line up.
+						        // An existing file is skipped; its data bytes are read past so the
+						        // next length lines up.
 						        if(!File.Exists(filepath)){
 						        	Directory.CreateDirectory(Path.GetDirectoryName(filepath));
 						        	string extension=Path.GetExtension(filepath);
@@ -229,6 +228,7 @@ namespace Tallatra
 								    ready=true;
 								}else{
 						        	Debug.LogError("The file "+filepath+" already exists...");
+						        	binReader.ReadBytes(dataLength);
 						        }
 						    }
 				}
@@ -301,7 +301,7 @@ namespace Tallatra
 			    {
 			        // The placeholder "{GameName}" is replaced in paths and text; "Corvane" is the
 			        // file name pattern used later by DirSearch.
-			        Unpack("Assets\\Editor\\GCC\\Tallatra.bin",gameName,"{GameName}","Corvane");
+			        Unpack("Assets/Editor/GCC/Tallatra.bin",gameName,"{GameName}","Corvane");
 				}
 				GUILayout.Label("Generate Game Files");
 			    EditorGUILayout.EndHorizontal();

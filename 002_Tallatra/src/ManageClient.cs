@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEditor;
 
 namespace Tallatra
 {
@@ -57,6 +58,14 @@ namespace Tallatra
 			CommandQueue.disconnectedCallback = OnNetDisconnected;
 			files=new List<string>();
 		}
+
+		/// <summary>
+		/// A client at the server address and port of the editor settings GCCServerAddress and
+		/// GCCServerPort; this machine by default.
+		/// </summary>
+		public static ManageClient FromEditorPrefs(){
+			return new ManageClient(EditorPrefs.GetString("GCCServerAddress","127.0.0.1"),EditorPrefs.GetInt("GCCServerPort",7575));
+		}
 		
 		public void Register(string gamename,string password){
 			GameDev gd=new GameDev();
@@ -74,8 +83,7 @@ namespace Tallatra
 
 		public void sendData(string gamename,string password)
 		{
-			// Doubled backslashes in a verbatim-free string yield two separators in the path.
-			string[] Files =System.IO.Directory.GetFiles("Assets\\\\GameCore\\\\", "*.cs");
+			string[] Files =System.IO.Directory.GetFiles("Assets/GameCore/", "*.cs");
 			foreach (string file in Files)
 	        {
 					GameDev gd=new GameDev();
@@ -86,7 +94,7 @@ namespace Tallatra
 					CommandQueue.Send(gd,SetGameFileCommand);
 			        
 	        }
-			Files =System.IO.Directory.GetFiles("Yemulator\\\\Yemulator\\\\GameCore\\\\", "*.cs");
+			Files =System.IO.Directory.GetFiles("Yemulator/Yemulator/GameCore/", "*.cs");
 			foreach (string file in Files)
 	        {
 					GameDev gd=new GameDev();
@@ -130,10 +138,10 @@ namespace Tallatra
 		}
 		
 		public void PopulateFileList(int gameId, string gameName){
-			files = System.IO.Directory.GetFiles("Assets\\\\GameCore\\\\", gameName+"*.cs").ToList();
+			files = System.IO.Directory.GetFiles("Assets/GameCore/", gameName+"*.cs").ToList();
 			// The server-side core file is added by its expected name without checking that it
 			// exists; ReadAllBytes throws if it is missing.
-			files.Add("Yemulator\\Yemulator\\GameCore\\"+gameName+"GameCore.cs");
+			files.Add("Yemulator/Yemulator/GameCore/"+gameName+"GameCore.cs");
 			SendOneByOne(gameId, gameName);
 		}
 	

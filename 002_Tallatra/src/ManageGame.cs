@@ -22,7 +22,7 @@ public class ManageGame:EditorWindow
 		/// ClientSideLib.dll exists.
 		/// </summary>
 		public ManageGame(){
-		    if (System.IO.File.Exists("Assets\\DLLs\\ClientSideLib.dll"))
+		    if (System.IO.File.Exists("Assets/DLLs/ClientSideLib.dll"))
 			{
 					notDeployed=false;
 			}
@@ -32,10 +32,36 @@ public class ManageGame:EditorWindow
 		{
 			EditorWindow window=EditorWindow.GetWindow(typeof(ManageGame),false,"GCC Manage Game");
 			window.minSize=new Vector2(650,450);
+			((ManageGame)window).client=ManageClient.FromEditorPrefs();
 		}
 
 		private void Update()
 		{
+			foreach(CommandPair cmd in CommandQueue.GetIncomingCommands()){
+				switch(cmd.Context){
+					case CommandCodes.ADMIN_PLAYER_IDENTIFIED:
+						gameId=((GameDev)cmd.Data).gameId;
+						message="You are logged in.";
+						type=MessageType.Info;
+						break;
+					case CommandCodes.ADMIN_AUTHORIZE_FAIL:
+						message="Log in failed: wrong game name or password.";
+						type=MessageType.Error;
+						break;
+					case CommandCodes.GAME_UPLOAD_NEXT:
+						client.SendOneByOne(gameId,gameName);
+						break;
+					case CommandCodes.GAME_COMPILE_OK:
+						message="Your game files are uploaded and compiled.";
+						type=MessageType.Info;
+						break;
+					case CommandCodes.GAME_COMPILE_FAIL:
+						message="Your game files could not be compiled.";
+						type=MessageType.Error;
+						break;
+				}
+				Repaint();
+			}
 		}
 
 		private void OnGUI()
@@ -49,8 +75,9 @@ public class ManageGame:EditorWindow
 				GUILayout.Label("Manage Game On GCC", EditorStyles.boldLabel);
 				
 				EditorGUILayout.Space();
-				// The fields and all buttons below are drawn disabled from here on.
-				GUI.enabled = false;
+				// The fields and all buttons below are drawn disabled until ClientSideLib.dll is
+				// deployed.
+				GUI.enabled = !notDeployed;
 				gameName=EditorGUILayout.TextField(new GUIContent("Game Name","Your game name"),gameName);
 				password=EditorGUILayout.PasswordField(new GUIContent("Password","Your Password"),password);
 				EditorGUILayout.Space();
@@ -73,8 +100,8 @@ public class ManageGame:EditorWindow
 					}
 				if (GUILayout.Button("Upload Game On Cloud"))
 					{
-						// gameId stays 0 until something outside this window sets it after login,
-						// so upload is refused until then.
+						// gameId stays 0 until Update reads it from the login answer, so upload is
+						// refused until then.
 						if(gameId>0){
 							client.PopulateFileList(gameId,gameName);
 							message="File upload started.";

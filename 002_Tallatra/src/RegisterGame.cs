@@ -19,7 +19,7 @@ public class RegisterGame:EditorWindow
 		/// Window is treated as deployed once the client library DLL exists in Assets\DLLs.
 		/// </summary>
 		public RegisterGame(){
-		    if (System.IO.File.Exists("Assets\\DLLs\\ClientSideLib.dll"))
+		    if (System.IO.File.Exists("Assets/DLLs/ClientSideLib.dll"))
 			{
 					notDeployed=false;
 			}
@@ -32,8 +32,7 @@ public class RegisterGame:EditorWindow
 			string gamename="";
 			if(EditorPrefs.HasKey("gameName")){
 				gamename=EditorPrefs.GetString("gameName");
-				// client is never assigned in this class, so it must be set before Register is
-				// called.
+				// client is created when the window is opened.
 				client.Register(gamename,password);
 			}else{
 				Debug.LogError("You have not specified a name for your game!");
@@ -45,6 +44,7 @@ public class RegisterGame:EditorWindow
 		{
 			EditorWindow window=EditorWindow.GetWindow(typeof(RegisterGame),false,"GCC Register");
 			window.minSize=new Vector2(650,450);
+			((RegisterGame)window).client=ManageClient.FromEditorPrefs();
 		}
 
 		private void OnGUI()
@@ -55,6 +55,14 @@ public class RegisterGame:EditorWindow
 
 		private void Update()
 		{
+			foreach(CommandPair cmd in CommandQueue.GetIncomingCommands()){
+				if(cmd.Context==CommandCodes.REGISTER_RESPONSE_OK){
+					lastError="Your game is registered on cloud with game id "+((GameDev)cmd.Data).gameId+".";
+				}else if(cmd.Context==CommandCodes.REGISTER_RESPONSE_FAIL){
+					lastError="Your game could not be registered: the name is taken or the password is empty.";
+				}
+				Repaint();
+			}
 		}
 		private void showRegisterWindow(){
 				
@@ -62,8 +70,8 @@ public class RegisterGame:EditorWindow
 				
 				EditorGUILayout.Space();
 				// Everything drawn after this line, including the Register button, is shown
-				// disabled.
-				GUI.enabled = false;
+				// disabled until ClientSideLib.dll is deployed.
+				GUI.enabled = !notDeployed;
 				password=EditorGUILayout.PasswordField(new GUIContent("Admin Password","Password"),password);
 				email=EditorGUILayout.TextField(new GUIContent("E-mail","Enter valid e-mail address."),email);
 				EditorGUILayout.Space();
