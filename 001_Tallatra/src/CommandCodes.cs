@@ -58,7 +58,11 @@ namespace Tallatra
             List<string> toLoad = referencedPaths
                 .Where(r => !loadedPaths.Contains(r, StringComparer.InvariantCultureIgnoreCase))
                 .ToList();
-            toLoad.ForEach(path => loadedAssemblies.Add(AppDomain.CurrentDomain.Load(AssemblyName.GetAssemblyName(path))));
+            toLoad.ForEach(path =>
+            {
+                try { loadedAssemblies.Add(AppDomain.CurrentDomain.Load(AssemblyName.GetAssemblyName(path))); }
+                catch (BadImageFormatException) { }
+            });
 
             List<Type> codeTypes = AppDomain.CurrentDomain.GetAssemblies()
                 .SelectMany(s => s.GetTypes())

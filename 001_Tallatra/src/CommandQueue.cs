@@ -67,8 +67,9 @@ namespace Tallatra
 
         public static void Start()
         {
-            instance = new CommandQueue();
-            instance.StartInstance();
+            CommandQueue queue = new CommandQueue();
+            queue.StartInstance();
+            instance = queue;
         }
 
         private static CommandQueue Instance
@@ -77,8 +78,9 @@ namespace Tallatra
             {
                 if (instance == null)
                 {
-                    instance = new CommandQueue();
-                    instance.StartInstance();
+                    CommandQueue queue = new CommandQueue();
+                    queue.StartInstance();
+                    instance = queue;
                 }
                 return instance;
             }
@@ -105,7 +107,7 @@ namespace Tallatra
 
         public static void Stop()
         {
-            if (mode == WorkMode.Local || instance == null)
+            if (instance == null)
                 return;
 
             try

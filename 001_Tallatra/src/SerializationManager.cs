@@ -205,6 +205,8 @@ namespace Tallatra
 		/// <param name="bw"></param>
 		public static void WriteUint16List(List<ushort> uint16s, BinaryWriter bw)
 		{
+			if (uint16s.Count > byte.MaxValue)
+				throw new InvalidDataException(string.Format("Too many list items:{0}", uint16s.Count));
 			bw.Write((byte)uint16s.Count);
 			foreach (ushort s in uint16s)
 				bw.Write(s);
@@ -300,7 +302,7 @@ namespace Tallatra
 				{
 					int read = br.Read(buffer, 0, Math.Min(remaining, buffer.Length));
 					if (read == 0)
-						break;
+						throw new EndOfStreamException(string.Format("Game file cut short:{0} of {1} bytes", length - remaining, length));
 					ms.Write(buffer, 0, read);
 					remaining -= read;
 				}

@@ -54,6 +54,7 @@ namespace Tallatra
 		{
 			try
 			{                              
+				fileList.Clear();
 				List<string> dirs=new List<string>();
 				dirs.Add(sDir+"/Scripts/");
 				dirs.Add(sDir+"/Resources/");

@@ -30,9 +30,9 @@ public class LibraryTests : IDisposable
 		listener.Stop();
 	}
 
-	private TcpClient Accept()
+	private TcpClient Accept(TcpListener from = null)
 	{
-		Task<TcpClient> accepted = listener.AcceptTcpClientAsync();
+		Task<TcpClient> accepted = (from ?? listener).AcceptTcpClientAsync();
 		Assert.True(accepted.Wait(5000), "the queue did not connect");
 		return accepted.Result;
 	}
@@ -111,6 +111,32 @@ public class LibraryTests : IDisposable
 			Assert.Equal(CommandCodes.KEEP_CONNECTION_ALIVE, command);
 			Assert.Null(disconnected);
 		}
+	}
+
+	[Fact]
+	public void QueueThatCouldNotConnectConnectsOnceTheServerIsUp()
+	{
+		CommandQueue.Mode = CommandQueue.WorkMode.Local;
+		CommandQueue.Send(new PingPongMessage { key = 7 }, CommandCodes.PING);
+		int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+		listener.Stop();
+		Assert.ThrowsAny<SocketException>(() => CommandQueue.Mode = CommandQueue.WorkMode.Network);
+		CommandQueue.Send(null, CommandCodes.KEEP_CONNECTION_ALIVE);
+		Assert.StartsWith("Cannot connect to server!", disconnected);
+
+		TcpListener again = new TcpListener(IPAddress.Loopback, port);
+		again.Start();
+		CommandQueue.Send(null, CommandCodes.KEEP_CONNECTION_ALIVE);
+		using (TcpClient server = Accept(again))
+		{
+			BinaryReader reader = new BinaryReader(server.GetStream());
+			Assert.Equal(42, reader.ReadInt32());
+			CommandQueue.GetIncomingCommands();
+			short command;
+			Assert.Null(ReadFrame(reader, out command));
+			Assert.Equal(CommandCodes.KEEP_CONNECTION_ALIVE, command);
+		}
+		again.Stop();
 	}
 
 	private class BClientMessage : PingPongMessage { }
