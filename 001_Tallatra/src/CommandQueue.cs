@@ -77,11 +77,7 @@ namespace Tallatra
             get
             {
                 if (instance == null)
-                {
-                    CommandQueue queue = new CommandQueue();
-                    queue.StartInstance();
-                    instance = queue;
-                }
+                    Start();
                 return instance;
             }
         }
