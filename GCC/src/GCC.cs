@@ -10,7 +10,7 @@ namespace Tallatra
 {
 	public class GCC:EditorWindow
 	{
-		private int errorIterator=0;
+		private int errorCount=0;
 		public bool ready=false;
 
 		private float m_time = 0.0f;
@@ -65,8 +65,7 @@ namespace Tallatra
 					string[] files=System.IO.Directory.GetFiles(d,"*"+sMatch+"*");
                		for(int i=0;i<files.Length;i++)
 	                {
-	                    	string file=files[i];
-	                    	fileList.Add(file);
+	                    	fileList.Add(files[i]);
 	                }
                 }
                 
@@ -78,9 +77,9 @@ namespace Tallatra
             }
 			catch (System.Exception excpt)
 			{
-				// A failure sets ready again so Update retries; errorIterator caps the retries at
+				// A failure sets ready again so Update retries; errorCount caps the retries at
 				// 20.
-				errorIterator++;
+				errorCount++;
 				ready=true;
 				Debug.LogError(excpt.Message);
 			}
@@ -107,7 +106,7 @@ namespace Tallatra
 		  	
 		  	// RenameAsset takes a bare name without extension, so only the file name part of the
 		  	// replaced path is kept.
-		  	string tempName=System.IO.Path.GetFileNameWithoutExtension(ReplaceEx(file,pattern,gameName));
+		  	string newName=System.IO.Path.GetFileNameWithoutExtension(ReplaceEx(file,pattern,gameName));
 		  	if(System.IO.Path.GetExtension(file)==".cs"){
 			  	string fileText = File.ReadAllText(file,Encoding.Default);
 			  	fileText=ReplaceEx(fileText,pattern,gameName);
@@ -115,7 +114,7 @@ namespace Tallatra
 			}
 		    // The asset is renamed after its text is rewritten, so the write goes to the path
 		    // still held in fileList.
-		    AssetDatabase.RenameAsset(file,tempName);
+		    AssetDatabase.RenameAsset(file,newName);
 		  }
           AddScenesToBuild();
 		  Debug.Log("Game Cloud Tallatra deployment has finished!");
@@ -137,8 +136,7 @@ namespace Tallatra
             int iteratorIndex = original_scenes.Length;
             for (sceneIndex = 0; sceneIndex < scene_names.Length; ++sceneIndex)
             {
-                EditorBuildSettingsScene scene = new EditorBuildSettingsScene(scene_names[sceneIndex], true);
-                new_scenes[iteratorIndex] = scene;
+                new_scenes[iteratorIndex] = new EditorBuildSettingsScene(scene_names[sceneIndex], true);
                 ++iteratorIndex;
             }
             EditorBuildSettings.scenes = new_scenes;
@@ -174,11 +172,11 @@ namespace Tallatra
 				using (var ms = new MemoryStream())
 	            {
 					    
-					    	byte[] temparray=File.ReadAllBytes(filename);
-							ms.Write(temparray, 0, temparray.Length);
+					    	byte[] packedBytes=File.ReadAllBytes(filename);
+							ms.Write(packedBytes, 0, packedBytes.Length);
 						    ms.Position = 0;
 						    BinaryReader binReader = new BinaryReader(ms);
-						    int numOffiles = binReader.ReadInt32();
+						    int fileCount = binReader.ReadInt32();
 						    int versionPacked= binReader.ReadInt32();
 						    
 						    // A version mismatch aborts before any file is written.
@@ -187,7 +185,7 @@ namespace Tallatra
 								return;
 							}
 							
-						    for(int i=0; i < numOffiles; i++)
+						    for(int i=0; i < fileCount; i++)
 						    {
 						        int dataLength = binReader.ReadInt32(); 
 						        string filepath=binReader.ReadString();
@@ -273,7 +271,7 @@ namespace Tallatra
 		{
 			// Runs the rename pass roughly 200 Update calls after unpacking, giving the imports
 			// time to land in the asset database.
-			if (ready && errorIterator<20) {  
+			if (ready && errorCount<20) {  
 				m_time += .01f;  
 				if (m_time >= 2.0f) 
 				{  
@@ -292,8 +290,8 @@ namespace Tallatra
 			// The entered name is checked only when Unpack runs, not while typing.
 			gameName=EditorGUILayout.TextField(new GUIContent("Game Name","The Game Name must be between 1 - 8 chars in length and can contain only alphanumeric characters"),gameName);
             EditorGUILayout.Space();
-            var test=@"GCC will add two scenes to your game project: Login and Game. Thus a small sample multi-player game can be played. Also a new Visual Studio solution named Yemulator will be added to the root folder containing the Unity game project. It contains a GCC server emulator. It must be running so the Unity projecct can register and login players.";
-			test=GUILayout.TextArea(test, GUILayout.Width(base.position.width - 8), GUILayout.Height(100));
+            var description=@"GCC will add two scenes to your game project: Login and Game. Thus a small sample multi-player game can be played. Also a new Visual Studio solution named Yemulator will be added to the root folder containing the Unity game project. It contains a GCC server emulator. It must be running so the Unity projecct can register and login players.";
+			description=GUILayout.TextArea(description, GUILayout.Width(base.position.width - 8), GUILayout.Height(100));
 		    EditorGUILayout.Space();
 			
 			

@@ -37,10 +37,10 @@ namespace Tallatra
 		/// <summary>
 		/// Command codes sent with each GameDev message; they must agree with the server.
 		/// </summary>
-		private const short RegisterGameCommand=27;
-		private const short AuthorizeGameCommand=28;
-		private const short SetGameFileCommand=29;
-		private const short RebootGameCommand=34;
+		private const short RegisterGameCommand=CommandCodes.GAME_REGISTER;
+		private const short AuthorizeGameCommand=CommandCodes.GAME_LOGIN;
+		private const short SetGameFileCommand=CommandCodes.GAME_UPLOAD;
+		private const short FinishUploadCommand=CommandCodes.GAME_UPLOAD_FINISH;
 
 		static public void OnNetDisconnected(string errorText)
 		{
@@ -83,8 +83,8 @@ namespace Tallatra
 
 		public void sendData(string gamename,string password)
 		{
-			string[] Files =System.IO.Directory.GetFiles("Assets/GameCore/", "*.cs");
-			foreach (string file in Files)
+			string[] coreFiles =System.IO.Directory.GetFiles("Assets/GameCore/", "*.cs");
+			foreach (string file in coreFiles)
 	        {
 					GameDev gd=new GameDev();
 					gd.gamename=gamename;
@@ -94,8 +94,8 @@ namespace Tallatra
 					CommandQueue.Send(gd,SetGameFileCommand);
 			        
 	        }
-			Files =System.IO.Directory.GetFiles("Yemulator/Yemulator/GameCore/", "*.cs");
-			foreach (string file in Files)
+			coreFiles =System.IO.Directory.GetFiles("Yemulator/Yemulator/GameCore/", "*.cs");
+			foreach (string file in coreFiles)
 	        {
 					GameDev gd=new GameDev();
 					gd.gamename=gamename;
@@ -106,17 +106,17 @@ namespace Tallatra
 			        
 	        }
 	        
-	        // After every file is sent, a reboot command carrying the credentials closes the
+	        // After every file is sent, the finish command carrying the credentials closes the
 	        // upload.
-	        GameDev lastDummy=new GameDev();
-	        lastDummy.gamename=gamename;
-	        lastDummy.password=password;
-			CommandQueue.Send(lastDummy,RebootGameCommand);
+	        GameDev finish=new GameDev();
+	        finish.gamename=gamename;
+	        finish.password=password;
+			CommandQueue.Send(finish,FinishUploadCommand);
 		}
 
 
 		/// <summary>
-		/// Sends only the head of the queue per call; an empty queue sends the reboot command
+		/// Sends only the head of the queue per call; an empty queue sends the finish command
 		/// instead. Each further file needs a further call.
 		/// </summary>
 		public void SendOneByOne(int gameId, string gameName){
@@ -133,7 +133,7 @@ namespace Tallatra
 					gd.gameId=gameId;
 					gd.gamename=gameName;
 					Debug.Log("Finishing file upload");
-					CommandQueue.Send(gd,RebootGameCommand);
+					CommandQueue.Send(gd,FinishUploadCommand);
 				}
 		}
 		

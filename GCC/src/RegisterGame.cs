@@ -78,8 +78,8 @@ public class RegisterGame:EditorWindow
 				lastError=GUILayout.TextArea(lastError, GUILayout.Width(base.position.width - 8),GUILayout.Height(50));
 				EditorGUILayout.Space();
 				
-				Rect buttonAreaLogin = EditorGUILayout.BeginHorizontal("Button",GUILayout.Width(200));
-				if(GUI.Button(buttonAreaLogin, GUIContent.none))
+				Rect buttonAreaRegister = EditorGUILayout.BeginHorizontal("Button",GUILayout.Width(200));
+				if(GUI.Button(buttonAreaRegister, GUIContent.none))
 			    {
 			        Register();
 				}
