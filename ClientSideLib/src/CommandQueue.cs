@@ -130,8 +130,8 @@ namespace Tallatra
             if (!hasLoadedTypes)
             {
                 Assembly callingAssembly = Assembly.GetCallingAssembly();
-                SerializationManager.LoadSerializableCommands(callingAssembly, (ushort)1000);
-                SerializationManager.LoadSerializableCommands(typeof(Player), (ushort)0);
+                SerializationManager.LoadSerializableCommands(callingAssembly, 1000);
+                SerializationManager.LoadSerializableCommands(typeof(Player), 0);
                 hasLoadedTypes = true;
             }
             try
@@ -209,7 +209,7 @@ namespace Tallatra
                 {
                     nextPingTime = DateTime.Now.AddMilliseconds(5500);
                     if (outgoingCommands.Count == 0)
-                        SendCommand((IGameCommand)null, CommandCodes.KEEP_CONNECTION_ALIVE);
+                        SendCommand(null, CommandCodes.KEEP_CONNECTION_ALIVE);
                 }
 
                 if (needToCallDisconnectedCallback)

@@ -24,8 +24,7 @@ namespace Tallatra
 				break;
 
 			case ServerCommands.PlayerHasLoggedIn:
-				int encryptionKey = 67305985;
-				bw.Write(encryptionKey);
+				bw.Write(67305985);
 				break;
 			case ServerCommands.DroppedOutBecauseOtherLogin:
 				break;
@@ -49,7 +48,7 @@ namespace Tallatra
 				break;
 
 			case ServerCommands.PlayerHasLoggedIn:
-				int encryptionKey = br.ReadInt32();
+				br.ReadInt32();
 				break;
 			case ServerCommands.DroppedOutBecauseOtherLogin:
 				break;

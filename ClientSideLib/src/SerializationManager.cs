@@ -53,11 +53,10 @@ namespace Tallatra
 		public static System.Type[] GetICommandImplementors(Assembly assembly)
 		{
 			Type baseType = typeof(IGameCommand);
-			var list = assembly.GetTypes().Where((Type p) => baseType.IsAssignableFrom(p) && p.IsInterface == false && p.IsAbstract == false)
-				.OrderBy(ttt => ttt.IsDefined(typeof(ServerCommandAttribute), false))
-				.ThenBy(t => t.Name);
-			Type[] array = list.ToArray<Type>();
-			return array;
+			return assembly.GetTypes().Where((Type p) => baseType.IsAssignableFrom(p) && p.IsInterface == false && p.IsAbstract == false)
+				.OrderBy(t => t.IsDefined(typeof(ServerCommandAttribute), false))
+				.ThenBy(t => t.Name)
+				.ToArray();
 		}
 
 		public static KeyValuePair<ushort, string>[] DebugSerTypes
@@ -131,7 +130,7 @@ namespace Tallatra
 			return instance;
 		}
 
-		public static void SerializeWithNoLength(IGameCommand content, short command, BinaryWriter bw2)
+		public static void SerializeWithNoLength(IGameCommand content, short command, BinaryWriter bw)
 		{
 			ushort serializationCode;
 			if (content == null)
@@ -149,12 +148,12 @@ namespace Tallatra
 				serializationCode = SerializationTypes2TypeCodes[type];
 			}
 
-			bw2.Write(command);
-			bw2.Write(serializationCode);
+			bw.Write(command);
+			bw.Write(serializationCode);
 
 			if (content != null)
 			{
-				content.Serialize(bw2, command);
+				content.Serialize(bw, command);
 			}
 		}
 
