@@ -48,23 +48,23 @@ namespace Tallatra
 		public static PE_Vector3 SmoothDamp(PE_Vector3 current, PE_Vector3 target, ref PE_Vector3 currentVelocity, float smoothTime, float maxSpeed, float deltaTime)
 		{
 			smoothTime = PE_Mathf.Max(0.0001f, smoothTime);
-			float num = 2f / smoothTime;
-			float num2 = num * deltaTime;
-			float num3 = 1f / (1f + num2 + 0.48f * num2 * num2 + 0.235f * num2 * num2 * num2);
-			PE_Vector3 vector = current - target;
-			PE_Vector3 vector2 = target;
+			float omega = 2f / smoothTime;
+			float x = omega * deltaTime;
+			float exp = 1f / (1f + x + 0.48f * x * x + 0.235f * x * x * x);
+			PE_Vector3 change = current - target;
+			PE_Vector3 originalTo = target;
 			float maxLength = maxSpeed * smoothTime;
-			vector = PE_Vector3.ClampMagnitude(vector, maxLength);
-			target = current - vector;
-			PE_Vector3 vector3 = (currentVelocity + num * vector) * deltaTime;
-			currentVelocity = (currentVelocity - num * vector3) * num3;
-			PE_Vector3 vector4 = target + (vector + vector3) * num3;
-			if (PE_Vector3.Dot(vector2 - current, vector4 - vector2) > 0f)
+			change = PE_Vector3.ClampMagnitude(change, maxLength);
+			target = current - change;
+			PE_Vector3 temp = (currentVelocity + omega * change) * deltaTime;
+			currentVelocity = (currentVelocity - omega * temp) * exp;
+			PE_Vector3 output = target + (change + temp) * exp;
+			if (PE_Vector3.Dot(originalTo - current, output - originalTo) > 0f)
 			{
-				vector4 = vector2;
-				currentVelocity = (vector4 - vector2) / deltaTime;
+				output = originalTo;
+				currentVelocity = (output - originalTo) / deltaTime;
 			}
-			return vector4;
+			return output;
 		}
 
 		public float this[int index]
@@ -129,8 +129,8 @@ namespace Tallatra
 		{
 			if (!(other is PE_Vector3)) return false;
 
-			PE_Vector3 vector3 = (PE_Vector3)other;
-			return x.Equals(vector3.x) && y.Equals(vector3.y) && z.Equals(vector3.z);
+			PE_Vector3 rhs = (PE_Vector3)other;
+			return x.Equals(rhs.x) && y.Equals(rhs.y) && z.Equals(rhs.z);
 		}
 
 		public static PE_Vector3 Reflect(PE_Vector3 inDirection, PE_Vector3 inNormal)
@@ -141,18 +141,18 @@ namespace Tallatra
 		/// Makes this vector have a ::ref::magnitude of 1.
 		public static PE_Vector3 Normalize(PE_Vector3 value)
 		{
-			float num = Magnitude(value);
-			if (num > kEpsilon)
-				return value / num;
+			float mag = Magnitude(value);
+			if (mag > kEpsilon)
+				return value / mag;
 			else
 				return PE_Vector3.zero;
 		}
 
 		public void Normalize()
 		{
-			float num = Magnitude(this);
-			if (num > kEpsilon)
-				this = this / num;
+			float mag = Magnitude(this);
+			if (mag > kEpsilon)
+				this = this / mag;
 			else
 				this = PE_Vector3.zero;
 		}
@@ -200,8 +200,8 @@ namespace Tallatra
 
 		public static float Distance(PE_Vector3 a, PE_Vector3 b)
 		{
-			PE_Vector3 vector3 = new PE_Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
-			return PE_Mathf.Sqrt(vector3.x * vector3.x + vector3.y * vector3.y + vector3.z * vector3.z);
+			PE_Vector3 difference = new PE_Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
+			return PE_Mathf.Sqrt(difference.x * difference.x + difference.y * difference.y + difference.z * difference.z);
 		}
 
 		public static PE_Vector3 ClampMagnitude(PE_Vector3 vector, float maxLength)
